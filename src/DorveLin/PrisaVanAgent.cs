@@ -268,7 +268,7 @@ internal static class SupportTelemetryCollector
             null);
     }
 
-    private static IEnumerable<ManagementBaseObject> Query(string scope, string query)
+    internal static IEnumerable<ManagementBaseObject> Query(string scope, string query)
     {
         var rows = new List<ManagementBaseObject>();
         try
@@ -286,7 +286,7 @@ internal static class SupportTelemetryCollector
     private static string Text(object? value) => Convert.ToString(value)?.Trim() ?? "";
     private static int? Int(object? value) { try { return value is null ? null : Convert.ToInt32(value); } catch { return null; } }
     private static uint? UInt(object? value) { try { return value is null ? null : Convert.ToUInt32(value); } catch { return null; } }
-    private static ulong? ULong(object? value) { try { return value is null ? null : Convert.ToUInt64(value); } catch { return null; } }
+    internal static ulong? ULong(object? value) { try { return value is null ? null : Convert.ToUInt64(value); } catch { return null; } }
     private static ushort? UShort(object? value) { try { return value is null ? null : Convert.ToUInt16(value); } catch { return null; } }
     private static bool? Bool(object? value) { try { return value is null ? null : Convert.ToBoolean(value); } catch { return null; } }
     private static DateTime? Date(object? value) { try { return value is null ? null : Convert.ToDateTime(value).ToUniversalTime(); } catch { return null; } }

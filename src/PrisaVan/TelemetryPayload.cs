@@ -9,4 +9,6 @@ namespace PrisaVan
         MachineInfo Machine,
         HealthInfo Health,
         SupportTelemetry Support);
+
+    internal sealed record AgentInfo(string Version);
 }

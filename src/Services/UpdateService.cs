@@ -151,5 +151,3 @@ internal sealed class UpdateService : IDisposable
         [property: JsonPropertyName("release_notes")] string? ReleaseNotes,
         bool Mandatory);
 }
-
-internal sealed record UpdateInfo(Version Version, Uri InstallerUri, string Sha256, string ReleaseNotes, bool Mandatory);
