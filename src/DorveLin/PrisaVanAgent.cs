@@ -179,20 +179,26 @@ internal static class SupportTelemetryCollector
         {
             try
             {
-                var query = new EventLogQuery(log, PathType.LogName, "*[System[(Level=1 or Level=2) and TimeCreated[timediff(@SystemTime) <= 86400000]]]");
-                query.ReverseDirection = true;
-                using var reader = new EventLogReader(query);
-                for (var i = 0; i < 100; i++)
-                {
-                    using var record = reader.ReadEvent();
-                    if (record is null) break;
-                    if ((int?)record.Level == 1) critical++; else errors++;
-                    if (samples.Count < 12) samples.Add(new EventSummaryTelemetry(log, record.ProviderName ?? "", record.Id, record.Level, record.TimeCreated?.ToUniversalTime()));
-                }
+                ReadLog(log);
             }
             catch { }
         }
         return new ReliabilityTelemetry(critical, errors, samples);
+
+        // Its own method, so that a runtime without the event log types fails inside the catch above.
+        void ReadLog(string log)
+        {
+            var query = new EventLogQuery(log, PathType.LogName, "*[System[(Level=1 or Level=2) and TimeCreated[timediff(@SystemTime) <= 86400000]]]");
+            query.ReverseDirection = true;
+            using var reader = new EventLogReader(query);
+            for (var i = 0; i < 100; i++)
+            {
+                using var record = reader.ReadEvent();
+                if (record is null) break;
+                if ((int?)record.Level == 1) critical++; else errors++;
+                if (samples.Count < 12) samples.Add(new EventSummaryTelemetry(log, record.ProviderName ?? "", record.Id, record.Level, record.TimeCreated?.ToUniversalTime()));
+            }
+        }
     }
 
     private static SupremoTelemetry ReadSupremo()

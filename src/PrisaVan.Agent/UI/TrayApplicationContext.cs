@@ -339,7 +339,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         internal TrayRecoveryWindow(Action recover)
         {
             _recover = recover;
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = "" });
         }
 
         protected override void WndProc(ref Message message)
@@ -358,7 +358,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             if (Handle != IntPtr.Zero)
             {
-                DestroyHandle();
+                try { DestroyHandle(); }
+                // Mono's X11 driver cannot destroy a window that belongs to no Control; the application is exiting anyway.
+                catch (InvalidCastException) { }
             }
         }
     }
