@@ -1,0 +1,22 @@
+#!/usr/bin/env bash
+# Builds PrisaVan and its tests, then runs them under Mono with the stand-ins of stubs/,
+# in a throw-away profile (HOME, XDG_DATA_HOME) so that no real one is touched.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+dotnet build "$root/tests/PrisaVan.Tests/PrisaVan.Tests.csproj" -c Release -nologo -v quiet
+packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+runner=$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+source "$root/stubs/env.sh"
+
+profile=$(mktemp -d)
+trap 'rm -rf "$profile"' EXIT
+export HOME=$profile XDG_DATA_HOME=$profile/.local/share
+status=0
+on_display mono "$runner" "$root/tests/PrisaVan.Tests/bin/Release/net48/PrisaVan.Tests.dll" \
+    -noshadow -xml "$profile/results.xml" || status=$?
+python3 - "$profile/results.xml" <<'PY'
+import sys, xml.etree.ElementTree as ET
+a = ET.parse(sys.argv[1]).getroot().find("assembly")
+print(f"{a.get('passed')} passed, {a.get('failed')} failed, {a.get('skipped')} skipped")
+PY
+exit $status
