@@ -13,3 +13,25 @@ on_display() {
     else xvfb-run -a -s "-screen 0 1280x900x24" env LD_PRELOAD="$win32" "$@"
     fi
 }
+
+# Starts the stand-in servers of stubs/Servers: MAPS on a free loopback port, taking the auth
+# codes in $MAPS_AUTH_CODES and storing reports in $MAPS_REPORTS. Its endpoint is written into the
+# agent-config.json of the build output folder $1; the shipped file keeps the production one.
+start_servers() {
+    local server=$stubs/Servers/bin/Release/net10.0/Servers.dll port path
+    [ -f "$server" ] || dotnet build "$stubs/Servers/Servers.csproj" -c Release -nologo -v quiet >&2
+    port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+    path=$(python3 -c 'import json, sys, urllib.parse; print(urllib.parse.urlparse(json.load(open(sys.argv[1]))["EndpointUrl"]).path)' \
+        "$stubs/../src/agent-config.json")
+    dotnet "$server" --urls "http://127.0.0.1:$port" --path "$path" --codes "$MAPS_AUTH_CODES" --reports "$MAPS_REPORTS" &
+    servers_pid=$!
+    until curl -s -o /dev/null "http://127.0.0.1:$port/"; do
+        kill -0 "$servers_pid" || return 1
+        sleep 0.2
+    done
+    printf '{\n  "EndpointUrl": "http://127.0.0.1:%s%s"\n}\n' "$port" "$path" > "$1/agent-config.json"
+}
+
+stop_servers() {
+    [ -z "${servers_pid:-}" ] || kill "$servers_pid" 2>/dev/null || true
+}
