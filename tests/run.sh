@@ -11,7 +11,7 @@ source "$root/stubs/env.sh"
 
 profile=$(mktemp -d)
 trap 'stop_servers; rm -rf "$profile"' EXIT
-export MAPS_AUTH_CODES=$(python3 -c 'import secrets; print(",".join(secrets.token_hex(4).upper() for _ in range(4)))')
+export MAPS_AUTH_CODES=$(python3 -c 'import secrets; print(",".join(secrets.token_hex(4).upper() for _ in range(5)))')
 export MAPS_REPORTS=$profile/reports
 start_servers "$root/tests/PrisaVan.Tests/bin/Release/net48"
 export HOME=$profile XDG_DATA_HOME=$profile/.local/share

@@ -74,6 +74,21 @@ public class AgentSchedulerTests
     }
 
     [Fact]
+    public async Task Start_sends_on_its_own_shortly_after_start()
+    {
+        using var scheduler = NewScheduler();
+        await scheduler.EnrolAsync(Profile.NextAuthCode());
+        var sent = new TaskCompletionSource<string>();
+        scheduler.StatusChanged += status => sent.TrySetResult(status);
+
+        scheduler.Start();
+
+        Assert.Same(sent.Task, await Task.WhenAny(sent.Task, Task.Delay(30000)));
+        Assert.StartsWith("Telemetry sent at ", sent.Task.Result);
+        Assert.Single(_health);
+    }
+
+    [Fact]
     public async Task SendNowAsync_with_a_rejected_secret_fails_for_good()
     {
         using var scheduler = NewScheduler();
