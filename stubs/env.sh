@@ -14,16 +14,25 @@ on_display() {
     fi
 }
 
-# Starts the stand-in servers of stubs/Servers: MAPS on a free loopback port, taking the auth
-# codes in $MAPS_AUTH_CODES and storing reports in $MAPS_REPORTS. Its endpoint is written into the
-# agent-config.json of the build output folder $1; the shipped file keeps the production one.
+# Starts the stand-in servers of stubs/Servers (after setup-https.sh has run): MAPS on a free
+# loopback port, taking the auth codes in $MAPS_AUTH_CODES and storing reports in $MAPS_REPORTS,
+# and the update server on port 443, serving $UPDATE_MSI as version $UPDATE_VERSION (by default
+# 1.0.1 and a placeholder MSI). MAPS's endpoint is written into the agent-config.json of the
+# build output folder $1; the shipped file keeps the production one.
 start_servers() {
     local server=$stubs/Servers/bin/Release/net10.0/Servers.dll port path
     [ -f "$server" ] || dotnet build "$stubs/Servers/Servers.csproj" -c Release -nologo -v quiet >&2
+    export UPDATE_VERSION=${UPDATE_VERSION:-1.0.1}
+    if [ -z "${UPDATE_MSI:-}" ]; then
+        export UPDATE_MSI=$(mktemp -d)/PrisaVan-$UPDATE_VERSION-x86.msi
+        head -c 65536 /dev/urandom > "$UPDATE_MSI"
+    fi
     port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
     path=$(python3 -c 'import json, sys, urllib.parse; print(urllib.parse.urlparse(json.load(open(sys.argv[1]))["EndpointUrl"]).path)' \
         "$stubs/../src/agent-config.json")
-    dotnet "$server" --urls "http://127.0.0.1:$port" --path "$path" --codes "$MAPS_AUTH_CODES" --reports "$MAPS_REPORTS" &
+    dotnet "$server" --maps-port "$port" --path "$path" --codes "$MAPS_AUTH_CODES" --reports "$MAPS_REPORTS" \
+        --update-msi "$UPDATE_MSI" --update-version "$UPDATE_VERSION" \
+        --update-cert "$stubs/https/cert.pem" --update-key "$stubs/https/key.pem" &
     servers_pid=$!
     until curl -s -o /dev/null "http://127.0.0.1:$port/"; do
         kill -0 "$servers_pid" || return 1

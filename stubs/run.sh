@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts PrisaVan on this Linux machine under Mono: builds what is missing, starts the MAPS
-# stand-in with a one-time auth code for this run, then runs the built PrisaVan.exe with the
-# arguments given (for example --startup). The stand-in stops when PrisaVan exits.
+# stand-in with a one-time auth code for this run and the update stand-in (UPDATE_VERSION,
+# 1.0.1 by default), then runs the built PrisaVan.exe with the arguments given (for example
+# --startup). The stand-ins stop when PrisaVan exits.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 out=$root/src/bin/Release/net48
@@ -10,8 +11,10 @@ source "$root/stubs/env.sh"
 
 MAPS_AUTH_CODES=$(python3 -c 'import secrets; print(secrets.token_hex(4).upper())')
 MAPS_REPORTS=${MAPS_REPORTS:-$(mktemp -d)}
+bash "$root/stubs/setup-https.sh"
 trap stop_servers EXIT
 start_servers "$out"
 echo "MAPS stand-in: link this device in Settings with the one-time auth code $MAPS_AUTH_CODES"
 echo "MAPS stand-in: telemetry reports are stored in $MAPS_REPORTS"
+echo "Update stand-in: serves PrisaVan $UPDATE_VERSION; the installer stand-in records to stubs/bin/msiexec.record"
 on_display mono "$out/PrisaVan.exe" "$@"

@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
-# Builds PrisaVan and its tests, then runs them under Mono with the stand-ins of stubs/ (the
-# MAPS stand-in with auth codes for the tests), in a throw-away profile (HOME, XDG_DATA_HOME)
-# so that no real one is touched.
+# Builds PrisaVan and its tests, then runs them under Mono with the stand-ins of stubs/ (MAPS
+# with auth codes for the tests, the update server with a placeholder MSI), in a throw-away
+# profile (HOME, XDG_DATA_HOME, TMPDIR) so that no real one is touched.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build "$root/tests/PrisaVan.Tests/PrisaVan.Tests.csproj" -c Release -nologo -v quiet
@@ -11,8 +11,10 @@ source "$root/stubs/env.sh"
 
 profile=$(mktemp -d)
 trap 'stop_servers; rm -rf "$profile"' EXIT
+export TMPDIR=$profile
 export MAPS_AUTH_CODES=$(python3 -c 'import secrets; print(",".join(secrets.token_hex(4).upper() for _ in range(5)))')
 export MAPS_REPORTS=$profile/reports
+HOME=$profile bash "$root/stubs/setup-https.sh"
 start_servers "$root/tests/PrisaVan.Tests/bin/Release/net48"
 export HOME=$profile XDG_DATA_HOME=$profile/.local/share
 status=0

@@ -1,16 +1,28 @@
-// Stand-in for the MAPS server, for running and testing PrisaVan on this machine; not part of
-// the product. It takes the agent's POST JSON on the endpoint's path, as TelemetrySender sends it:
+// Stand-in for the MAPS server and the PrisaVan update server, for running and testing PrisaVan
+// on this machine; not part of the product.
+// MAPS, on http://127.0.0.1:--maps-port, takes the agent's POST JSON on the endpoint's --path:
 //   action "enrol": a one-time auth code from --codes (each usable once) gives new credentials;
 //   action "telemetry": with an enrolled agent's credentials, the telemetry object is stored in --reports.
-// dotnet Servers.dll --urls http://127.0.0.1:PORT --path /api/agent --codes CODE[,CODE...] --reports FOLDER
+// The update server, on https://127.0.0.1:443 with the certificate --update-cert and key --update-key,
+// serves /prisavan-updates/update-x86.json, built at start from --update-msi and --update-version,
+// and that MSI.
 using System.Collections.Concurrent;
+using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();
+var settings = builder.Configuration;
+builder.WebHost.ConfigureKestrel(kestrel =>
+{
+    kestrel.Listen(IPAddress.Loopback, int.Parse(settings["maps-port"]!));
+    if (settings["update-msi"] is not null)
+        kestrel.Listen(IPAddress.Loopback, 443, listen =>
+            listen.UseHttps(X509Certificate2.CreateFromPemFile(settings["update-cert"]!, settings["update-key"]!)));
+});
 var app = builder.Build();
-var settings = app.Configuration;
 var reports = Directory.CreateDirectory(settings["reports"]!).FullName;
 var codes = new ConcurrentDictionary<string, bool>(
     settings["codes"]!.Split(',').Select(code => KeyValuePair.Create(code.Trim().ToUpperInvariant(), true)));
@@ -56,6 +68,22 @@ app.MapPost(settings["path"]!, async (HttpRequest request) =>
             return Refuse(400, "Unknown action.");
     }
 });
+
+if (settings["update-msi"] is { } msi)
+{
+    var msiName = Path.GetFileName(msi);
+    var version = settings["update-version"]!;
+    var manifest = new
+    {
+        version,
+        msi_url = msiName,
+        msi_sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(msi))),
+        release_notes = $"PrisaVan {version}, served by the update stand-in.",
+        mandatory = false,
+    };
+    app.MapGet("/prisavan-updates/update-x86.json", () => Results.Json(manifest));
+    app.MapGet("/prisavan-updates/" + msiName, () => Results.File(msi, "application/x-msi"));
+}
 
 app.Run();
 

@@ -84,7 +84,7 @@ public class AgentSchedulerTests
         scheduler.Start();
 
         Assert.Same(sent.Task, await Task.WhenAny(sent.Task, Task.Delay(30000)));
-        Assert.StartsWith("Telemetry sent at ", sent.Task.Result);
+        Assert.StartsWith("Telemetry sent at ", await sent.Task);
         Assert.Single(_health);
     }
 
