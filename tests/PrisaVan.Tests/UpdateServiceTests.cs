@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -65,11 +64,7 @@ public class UpdateServiceTests
         }
     }
 
-    private static string Sha256(string path)
-    {
-        using var sha256 = SHA256.Create();
-        return string.Concat(sha256.ComputeHash(File.ReadAllBytes(path)).Select(b => b.ToString("X2")));
-    }
+    private static string Sha256(string path) => RuntimeCompat.Sha256Hex(File.ReadAllBytes(path));
 
     private static string FindOnPath(string program) =>
         Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)
