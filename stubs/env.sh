@@ -15,7 +15,8 @@ on_display() {
 }
 
 # Starts the stand-in servers of stubs/Servers (after setup-https.sh has run): MAPS on a free
-# loopback port, taking the auth codes in $MAPS_AUTH_CODES and storing reports in $MAPS_REPORTS,
+# loopback port, taking the auth codes in $MAPS_AUTH_CODES, keeping the agents it enrols in the
+# file $MAPS_AGENTS and storing reports in $MAPS_REPORTS,
 # and the update server on port 443, serving $UPDATE_MSI as version $UPDATE_VERSION (by default
 # 1.0.1 and a placeholder MSI). MAPS's endpoint is written into the agent-config.json of the
 # build output folder $1; the shipped file keeps the production one.
@@ -30,7 +31,7 @@ start_servers() {
     port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
     path=$(python3 -c 'import json, sys, urllib.parse; print(urllib.parse.urlparse(json.load(open(sys.argv[1]))["EndpointUrl"]).path)' \
         "$stubs/../src/agent-config.json")
-    dotnet "$server" --maps-port "$port" --path "$path" --codes "$MAPS_AUTH_CODES" --reports "$MAPS_REPORTS" \
+    dotnet "$server" --maps-port "$port" --path "$path" --codes "$MAPS_AUTH_CODES" --agents "$MAPS_AGENTS" --reports "$MAPS_REPORTS" \
         --update-msi "$UPDATE_MSI" --update-version "$UPDATE_VERSION" \
         --update-cert "$stubs/https/cert.pem" --update-key "$stubs/https/key.pem" &
     servers_pid=$!

@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts PrisaVan on this Linux machine under Mono: builds what is missing, starts the MAPS
-# stand-in with a one-time auth code for this run and the update stand-in (UPDATE_VERSION,
-# 1.0.1 by default), then runs the built PrisaVan.exe with the arguments given (for example
+# stand-in with a one-time auth code for this run (the devices it has linked and its reports
+# last from run to run in stubs/maps/) and the update stand-in (UPDATE_VERSION, 1.0.1 by
+# default), then runs the built PrisaVan.exe with the arguments given (for example
 # --startup). The stand-ins stop when PrisaVan exits.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
@@ -10,7 +11,9 @@ out=$root/src/bin/Release/net48
 source "$root/stubs/env.sh"
 
 MAPS_AUTH_CODES=$(python3 -c 'import secrets; print(secrets.token_hex(4).upper())')
-MAPS_REPORTS=${MAPS_REPORTS:-$(mktemp -d)}
+MAPS_AGENTS=$root/stubs/maps/agents.json
+mkdir -p "$root/stubs/maps"
+MAPS_REPORTS=${MAPS_REPORTS:-$root/stubs/maps/reports}
 bash "$root/stubs/setup-https.sh"
 trap stop_servers EXIT
 start_servers "$out"

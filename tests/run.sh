@@ -13,7 +13,7 @@ profile=$(mktemp -d)
 trap 'stop_servers; rm -rf "$profile"' EXIT
 export TMPDIR=$profile
 export MAPS_AUTH_CODES=$(python3 -c 'import secrets; print(",".join(secrets.token_hex(4).upper() for _ in range(5)))')
-export MAPS_REPORTS=$profile/reports
+export MAPS_AGENTS=$profile/agents.json MAPS_REPORTS=$profile/reports
 HOME=$profile bash "$root/stubs/setup-https.sh"
 start_servers "$root/tests/PrisaVan.Tests/bin/Release/net48"
 export HOME=$profile XDG_DATA_HOME=$profile/.local/share

@@ -1,8 +1,10 @@
 // Stand-in for the MAPS server and the PrisaVan update server, for running and testing PrisaVan
 // on this machine; not part of the product.
 // MAPS, on http://127.0.0.1:--maps-port, takes the agent's POST JSON on the endpoint's --path:
-//   action "enrol": a one-time auth code from --codes (each usable once) gives new credentials;
-//   action "telemetry": with an enrolled agent's credentials, the telemetry object is stored in --reports.
+//   action "enrol": a one-time auth code from --codes (each usable once) gives new credentials,
+//     kept in the JSON file --agents (read at start, written at each enrolment);
+//   action "telemetry": with an enrolled agent's credentials, the telemetry object is stored in --reports,
+//     numbered after the reports already there.
 // The update server, on https://127.0.0.1:443 with the certificate --update-cert and key --update-key,
 // serves /prisavan-updates/update-x86.json, built at start from --update-msi and --update-version,
 // and that MSI.
@@ -26,10 +28,14 @@ var app = builder.Build();
 var reports = Directory.CreateDirectory(settings["reports"]!).FullName;
 var codes = new ConcurrentDictionary<string, bool>(
     settings["codes"]!.Split(',').Select(code => KeyValuePair.Create(code.Trim().ToUpperInvariant(), true)));
-var agents = new ConcurrentDictionary<string, string>();
+var agentsFile = settings["agents"]!;
+var agents = File.Exists(agentsFile)
+    ? JsonSerializer.Deserialize<ConcurrentDictionary<string, Agent>>(File.ReadAllText(agentsFile))!
+    : new ConcurrentDictionary<string, Agent>();
 var seenKeys = new ConcurrentDictionary<string, bool>();
-var lastAsset = 1000;
-var reportCount = 0;
+var lastAsset = agents.Values.Select(agent => agent.AssetId).DefaultIfEmpty(1000).Max();
+var reportCount = Directory.GetFiles(reports, "report-*.json")
+    .Select(file => int.Parse(Path.GetFileNameWithoutExtension(file)["report-".Length..])).DefaultIfEmpty().Max();
 
 app.MapPost(settings["path"]!, async (HttpRequest request) =>
 {
@@ -45,17 +51,19 @@ app.MapPost(settings["path"]!, async (HttpRequest request) =>
                 return Refuse(403, "This auth code is not valid or has already been used.");
             var agentId = Guid.NewGuid().ToString();
             var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-            agents[agentId] = secret;
+            var assetId = Interlocked.Increment(ref lastAsset);
+            agents[agentId] = new Agent(secret, assetId);
+            lock (agents) File.WriteAllText(agentsFile, JsonSerializer.Serialize(agents));
             return Results.Json(new
             {
                 status = "enrolled",
                 agent_id = agentId,
                 secret,
-                asset_id = Interlocked.Increment(ref lastAsset),
+                asset_id = assetId,
                 client_id = "stand-in-client",
             });
         case "telemetry":
-            if (Text(body, "agent_id") is not { } id || !agents.TryGetValue(id, out var expected) || Text(body, "secret") != expected)
+            if (Text(body, "agent_id") is not { } id || !agents.TryGetValue(id, out var agent) || Text(body, "secret") != agent.Secret)
                 return Refuse(401, "Unknown agent or wrong secret.");
             if (!body.TryGetProperty("telemetry", out var telemetry) || telemetry.ValueKind != JsonValueKind.Object)
                 return Refuse(400, "The request has no telemetry object.");
@@ -91,3 +99,5 @@ static string? Text(JsonElement body, string name) =>
     body.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
 static IResult Refuse(int statusCode, string message) => Results.Json(new { status = "error", message }, statusCode: statusCode);
+
+record Agent(string Secret, int AssetId);
