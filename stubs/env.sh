@@ -16,9 +16,8 @@ on_display() {
 
 # Starts the stand-in servers of stubs/Servers (after setup-https.sh has run): MAPS on a free
 # loopback port, taking the auth codes in $MAPS_AUTH_CODES, keeping the agents it enrols in the
-# file $MAPS_AGENTS and storing reports in $MAPS_REPORTS,
-# and the update server on port 443, serving $UPDATE_MSI as version $UPDATE_VERSION (by default
-# 1.0.1 and a placeholder MSI). MAPS's endpoint is written into the agent-config.json of the
+# file $MAPS_AGENTS and storing reports in $MAPS_REPORTS, and the update server on port 443,
+# serving $UPDATE_MSI as version $UPDATE_VERSION (by default 1.0.1 and a placeholder MSI). MAPS's endpoint is written into the agent-config.json of the
 # build output folder $1; the shipped file keeps the production one.
 start_servers() {
     local server=$stubs/Servers/bin/Release/net10.0/Servers.dll port path
