@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Builds PrisaVan and its tests, then runs them under Mono with the stand-ins of stubs/ (MAPS
 # with auth codes for the tests, the update server with a placeholder MSI), in a throw-away
-# profile (HOME, XDG_DATA_HOME, TMPDIR) so that no real one is touched.
+# profile (HOME, XDG_DATA_HOME, TMPDIR, and MONO_REGISTRY_PATH for the machine's registry) so
+# that no real one is touched.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build "$root/tests/PrisaVan.Tests/PrisaVan.Tests.csproj" -c Release -nologo -v quiet
@@ -16,7 +17,7 @@ export MAPS_AUTH_CODES=$(python3 -c 'import secrets; print(",".join(secrets.toke
 export MAPS_AGENTS=$profile/agents.json MAPS_REPORTS=$profile/reports
 HOME=$profile bash "$root/stubs/setup-https.sh"
 start_servers "$root/tests/PrisaVan.Tests/bin/Release/net48"
-export HOME=$profile XDG_DATA_HOME=$profile/.local/share
+export HOME=$profile XDG_DATA_HOME=$profile/.local/share MONO_REGISTRY_PATH=$profile/registry
 status=0
 on_display mono "$runner" "$root/tests/PrisaVan.Tests/bin/Release/net48/PrisaVan.Tests.dll" \
     -noshadow -xml "$profile/results.xml" || status=$?

@@ -231,7 +231,7 @@ internal static class SupportTelemetryCollector
                     clientId = value.Trim();
                     source = location.source;
                 }
-                registryVersion ??= Convert.ToString(key.GetValue("version"));
+                registryVersion ??= key.GetValue("version")?.ToString();
             }
             catch { }
         }

@@ -145,8 +145,8 @@ internal sealed class TelemetrySender : IDisposable
 
     private static string MachineFingerprint()
     {
-        var machineGuid = Convert.ToString(Microsoft.Win32.Registry.GetValue(
-            @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null)) ?? Environment.MachineName;
+        var machineGuid = Microsoft.Win32.Registry.GetValue(
+            @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null)?.ToString() ?? Environment.MachineName;
         return RuntimeCompat.Sha256Hex(Encoding.UTF8.GetBytes(machineGuid.Trim() + "|" + Environment.MachineName)).ToLowerInvariant();
     }
 

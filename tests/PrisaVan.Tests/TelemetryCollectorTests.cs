@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Win32;
 using Xunit;
 
 namespace PrisaVan.Tests;
@@ -24,6 +25,28 @@ public class TelemetryCollectorTests
         Assert.Contains(payload.Health.Drives, d => d.IsReady && d.TotalBytes > 0 && d.FreePercent is >= 0 and <= 100);
         Assert.Equal(payload.Health.Warnings.Count == 0 ? "healthy" : "warning", payload.Health.Status);
         Assert.NotNull(payload.Support.Network);
+    }
+
+    [Fact]
+    public void Collect_takes_the_Supremo_version_from_the_user_key_when_the_machine_key_has_none()
+    {
+        using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+        using (var key = machine.CreateSubKey(@"SOFTWARE\Supremo")) key.SetValue("ClientID", "123 456 789");
+        using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Supremo")) key.SetValue("version", "4.10.2");
+        try
+        {
+            var supremo = SupportTelemetryCollector.Collect().RemoteSupport.Supremo;
+
+            Assert.True(supremo.Installed);
+            Assert.Equal("123 456 789", supremo.Id);
+            Assert.Equal("console", supremo.IdScope);
+            Assert.Equal("4.10.2", supremo.Version);
+        }
+        finally
+        {
+            machine.DeleteSubKeyTree(@"SOFTWARE\Supremo");
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Supremo");
+        }
     }
 
     [Fact]
