@@ -295,5 +295,5 @@ internal static class SupportTelemetryCollector
     internal static ulong? ULong(object? value) { try { return value is null ? null : Convert.ToUInt64(value); } catch { return null; } }
     private static ushort? UShort(object? value) { try { return value is null ? null : Convert.ToUInt16(value); } catch { return null; } }
     private static bool? Bool(object? value) { try { return value is null ? null : Convert.ToBoolean(value); } catch { return null; } }
-    private static DateTime? Date(object? value) { try { return value is null ? null : Convert.ToDateTime(value).ToUniversalTime(); } catch { return null; } }
+    private static DateTime? Date(object? value) { try { return value is null ? null : ManagementDateTimeConverter.ToDateTime(Text(value)).ToUniversalTime(); } catch { return null; } }
 }
