@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -30,6 +31,31 @@ public class TrayApplicationTests
         context.ExitThread();
         Assert.True(main.IsDisposed);
         Assert.Empty(Application.OpenForms);
+    }
+
+    [Fact]
+    public void A_refused_link_puts_back_the_status_shown_before_it()
+    {
+        new UserSettings(KeepRunningInTray: true, StartMinimized: true, RunAtSignIn: false, AutomaticUpdates: false).Save();
+        var context = new TrayApplicationContext();
+        try
+        {
+            context.ShowMainWindow();
+            var main = Application.OpenForms.OfType<MainForm>().Single();
+            var before = Texts(main).ToList();
+            var linkDevice = typeof(TrayApplicationContext).GetMethod("LinkDeviceAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+            var linking = (Task<string>)linkDevice.Invoke(context, new object[] { "  " });
+            for (var clock = Stopwatch.StartNew(); !linking.IsCompleted && clock.Elapsed < TimeSpan.FromSeconds(10); Thread.Sleep(10))
+                Application.DoEvents();
+
+            Assert.Equal("Enter the MAPS one-time auth code.", linking.Exception?.InnerException?.Message);
+            Assert.Equal(before, Texts(main));
+        }
+        finally
+        {
+            context.ExitThread();
+        }
     }
 
     [Fact]

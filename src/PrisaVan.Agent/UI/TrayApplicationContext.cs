@@ -248,8 +248,11 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private async Task<string> LinkDeviceAsync(string code)
     {
+        var previousStatus = _lastStatus;
         UpdateStatus("Linking this device to MAPS…");
-        var identity = await _scheduler.EnrolAsync(code);
+        AgentCredentials identity;
+        try { identity = await _scheduler.EnrolAsync(code); }
+        catch { UpdateStatus(previousStatus); throw; }
         UpdateStatus($"Linked to MAPS asset {identity.AssetId}");
         await SendNowAsync();
         return $"This device is now linked to MAPS asset {identity.AssetId}.";
