@@ -1,12 +1,6 @@
-namespace PrisaVan;
-
 using System.Collections.Generic;
-using System.Text.Json;
-using WinForms = System.Windows.Forms;
-    using System.Net.Http;
-    using System.Net.NetworkInformation;
-    using System.Management;
-    using System.ServiceProcess;
+
+namespace PrisaVan;
 
 internal sealed record MachineInfo(
 	string ComputerName,

@@ -1,12 +1,6 @@
 using System;
-using System.Buffers.Binary;
 using System.Collections.Generic;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
-using System.ServiceProcess;
 using System.Text.Json.Serialization;
-using Microsoft.Win32;
 
 namespace PrisaVan;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Net;
-using System.Net.Http;
-using System.Text.Json;
 
 namespace PrisaVan;
 
