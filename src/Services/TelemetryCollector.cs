@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
+using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -122,8 +123,8 @@ internal sealed record HardwareTelemetry(
     string? Manufacturer,
     string? Model,
     string? SerialNumber,
-    [property: System.Text.Json.Serialization.JsonPropertyName("bios_version")] string? BiosVersion,
-    [property: System.Text.Json.Serialization.JsonPropertyName("bios_release_date")] DateTime? BiosReleaseDate);
+    [property: JsonPropertyName("bios_version")] string? BiosVersion,
+    [property: JsonPropertyName("bios_release_date")] DateTime? BiosReleaseDate);
 
 internal sealed record PhysicalDiskTelemetry(
     string? Model,
@@ -133,12 +134,12 @@ internal sealed record PhysicalDiskTelemetry(
     ulong? SizeBytes);
 
 internal sealed record SecurityTelemetry(
-    [property: System.Text.Json.Serialization.JsonPropertyName("antivirus_enabled")] bool? AntivirusEnabled,
-    [property: System.Text.Json.Serialization.JsonPropertyName("antivirus_product")] string? AntivirusProduct,
-    [property: System.Text.Json.Serialization.JsonPropertyName("antivirus_product_state")] int? AntivirusProductState,
-    [property: System.Text.Json.Serialization.JsonPropertyName("signature_updated_at")] DateTime? SignatureUpdatedAt,
-    [property: System.Text.Json.Serialization.JsonPropertyName("firewall_enabled")] bool? FirewallEnabled,
-    [property: System.Text.Json.Serialization.JsonPropertyName("bitlocker_protected")] bool? BitLockerProtected,
-    [property: System.Text.Json.Serialization.JsonPropertyName("secure_boot_enabled")] bool? SecureBootEnabled,
-    [property: System.Text.Json.Serialization.JsonPropertyName("tpm_present")] bool? TpmPresent,
-    [property: System.Text.Json.Serialization.JsonPropertyName("tpm_enabled")] bool? TpmEnabled);
+    [property: JsonPropertyName("antivirus_enabled")] bool? AntivirusEnabled,
+    [property: JsonPropertyName("antivirus_product")] string? AntivirusProduct,
+    [property: JsonPropertyName("antivirus_product_state")] int? AntivirusProductState,
+    [property: JsonPropertyName("signature_updated_at")] DateTime? SignatureUpdatedAt,
+    [property: JsonPropertyName("firewall_enabled")] bool? FirewallEnabled,
+    [property: JsonPropertyName("bitlocker_protected")] bool? BitLockerProtected,
+    [property: JsonPropertyName("secure_boot_enabled")] bool? SecureBootEnabled,
+    [property: JsonPropertyName("tpm_present")] bool? TpmPresent,
+    [property: JsonPropertyName("tpm_enabled")] bool? TpmEnabled);

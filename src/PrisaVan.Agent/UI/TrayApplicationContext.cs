@@ -181,16 +181,16 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _notifyIcon.Visible = true;
     }
 
-    private async System.Threading.Tasks.Task CheckForUpdatesAfterStartupAsync()
+    private async Task CheckForUpdatesAfterStartupAsync()
     {
-        await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(10));
+        await Task.Delay(TimeSpan.FromSeconds(10));
         if (_settings.AutomaticUpdates)
         {
             await CheckForUpdatesAsync(manual: false);
         }
     }
 
-    private async System.Threading.Tasks.Task CheckForUpdatesAsync(bool manual)
+    private async Task CheckForUpdatesAsync(bool manual)
     {
         if (!await _updateGate.WaitAsync(0))
         {

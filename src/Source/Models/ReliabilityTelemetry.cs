@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace PrisaVan;
 
 internal sealed record ReliabilityTelemetry(
-    [property: System.Text.Json.Serialization.JsonPropertyName("critical_count_24h")] int CriticalCount24H,
-    [property: System.Text.Json.Serialization.JsonPropertyName("error_count_24h")] int ErrorCount24H,
-    [property: System.Text.Json.Serialization.JsonPropertyName("recent_events")] IReadOnlyList<EventSummaryTelemetry> RecentEvents);
+    [property: JsonPropertyName("critical_count_24h")] int CriticalCount24H,
+    [property: JsonPropertyName("error_count_24h")] int ErrorCount24H,
+    [property: JsonPropertyName("recent_events")] IReadOnlyList<EventSummaryTelemetry> RecentEvents);
 
 internal sealed record EventSummaryTelemetry(
     string Log,
