@@ -39,16 +39,16 @@ internal sealed class MainForm : Form
         Font = new Font("Segoe UI", 10);
 
         var menu = new MenuStrip { BackColor = Color.White, ForeColor = Branding.DarkTeal };
-        var file = new ToolStripMenuItem("Settings");
-        file.DropDownItems.Add("Open settings", null, (_, _) => OpenSettings(checkUpdates, linkDevice));
-        file.DropDownItems.Add(new ToolStripSeparator());
-        file.DropDownItems.Add("Exit PrisaVan", null, (_, _) => ExitRequested?.Invoke());
+        var settingsMenu = new ToolStripMenuItem("Settings");
+        settingsMenu.DropDownItems.Add("Open settings", null, (_, _) => OpenSettings(checkUpdates, linkDevice));
+        settingsMenu.DropDownItems.Add(new ToolStripSeparator());
+        settingsMenu.DropDownItems.Add("Exit PrisaVan", null, (_, _) => ExitRequested?.Invoke());
         var help = new ToolStripMenuItem("Help");
         help.DropDownItems.Add("Check for updates", null, async (_, _) => await checkUpdates());
         help.DropDownItems.Add("Open logs", null, (_, _) => openLogs());
         help.DropDownItems.Add(new ToolStripSeparator());
         help.DropDownItems.Add("About PrisaVan", null, (_, _) => showAbout());
-        menu.Items.Add(file);
+        menu.Items.Add(settingsMenu);
         menu.Items.Add(help);
         MainMenuStrip = menu;
 

@@ -20,7 +20,7 @@ internal sealed class SettingsForm : Form
         Icon = Icon.ExtractAssociatedIcon(RuntimeCompat.ProcessPath);
         StartPosition = FormStartPosition.CenterParent;
         MinimumSize = new Size(720, 700); Size = new Size(800, 740);
-        this.Font = new Font("Segoe UI", 10);
+        Font = new Font("Segoe UI", 10);
         _keepTray.Checked = settings.KeepRunningInTray;
         _startMinimized.Checked = settings.StartMinimized;
         _runAtSignIn.Checked = settings.RunAtSignIn;
@@ -40,9 +40,9 @@ internal sealed class SettingsForm : Form
             linkButton.Enabled = false;
             try
             {
-                var deviceToken = await linkDevice(authCode.Text);
+                var message = await linkDevice(authCode.Text);
                 authCode.Clear();
-                MessageBox.Show(deviceToken, "PrisaVan", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(message, "PrisaVan", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
