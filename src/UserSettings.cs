@@ -52,7 +52,6 @@ internal sealed record UserSettings(
         else
         {
             key.DeleteValue("PrisaVan", false);
-            key.DeleteValue("PrisaVan", false);
         }
     }
 }
