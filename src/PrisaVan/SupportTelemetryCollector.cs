@@ -195,7 +195,7 @@ internal static class SupportTelemetryCollector
             {
                 using var record = reader.ReadEvent();
                 if (record is null) break;
-                if ((int?)record.Level == 1) critical++; else errors++;
+                if (record.Level == 1) critical++; else errors++;
                 if (samples.Count < 12) samples.Add(new EventSummaryTelemetry(log, record.ProviderName ?? "", record.Id, record.Level, record.TimeCreated?.ToUniversalTime()));
             }
         }
